@@ -1,0 +1,32 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
+
+namespace EnvDTE
+{
+    /// <summary>
+    /// TypeIdentifier makes this an embedded interop type matched to EnvDTE by Guid, so each DispId
+    /// must match the COM interface.
+    /// </summary>
+    [ComImport]
+    [TypeIdentifier, Guid("866311E6-C887-4143-9833-645F5B93F6F1")]
+    [DefaultMember("Name")]
+    public interface Project
+    {
+        string Kind
+        {
+            [DispId(201)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        /// <summary>
+        /// This is marshalled as IDispatch, so callers must cast it.
+        /// </summary>
+        object Object
+        {
+            [DispId(205)]
+            [return: MarshalAs(UnmanagedType.IDispatch)]
+            get;
+        }
+    }
+}
