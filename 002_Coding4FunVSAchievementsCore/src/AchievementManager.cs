@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Xml.Serialization;
 using AchievementService.Client;
@@ -281,12 +282,21 @@ namespace Coding4Fun.VSAchievements.Core
             if (string.IsNullOrEmpty(settings.UserAndToken.Item1) || string.IsNullOrEmpty(settings.UserAndToken.Item2))
             {
                 // Blocks until the window closes; loading happens only if it raises UserChanged.
-                WindowHelper.ShowModal(new LoginWindow(settings));
+                ShowLoginWindow();
             }
             else
             {
                 Login();
             }
+        }
+
+        /// <summary>
+        /// A method of its own, so that Mono needs the WPF assemblies only when the window opens.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void ShowLoginWindow()
+        {
+            WindowHelper.ShowModal(new LoginWindow(settings));
         }
 
         bool IAchievementManager.DeveloperMode

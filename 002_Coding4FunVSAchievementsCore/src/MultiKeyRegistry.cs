@@ -23,8 +23,15 @@ namespace Coding4Fun.VSAchievements.Core
             return cookie;
         }
 
+        /// <summary>
+        /// A null cookie (from a controller that never started) is ignored.
+        /// </summary>
         public void Remove(IRegistrationCookie cookie)
         {
+            if (cookie == null)
+            {
+                return;
+            }
             lock (sync)
             {
                 keysByCookie.Remove(cookie);
