@@ -44,8 +44,13 @@ namespace VisualStudio
                     RunOnUiThread(dispatcher, () => ide.Execute(words));
                 }
             }
-            RunOnUiThread(dispatcher, ide.Dispose);
-            dispatcher.InvokeShutdown();
+            // Shut down from the UI thread itself: Mono's dispatcher may miss a shutdown asked
+            // from another thread while it goes back to waiting.
+            RunOnUiThread(dispatcher, () =>
+            {
+                ide.Dispose();
+                dispatcher.InvokeShutdown();
+            });
         }
 
         private static void RunOnUiThread(Dispatcher dispatcher, Action action)
