@@ -196,7 +196,12 @@ namespace Microsoft.FxCop.Sdk
                 return (Method)member;
             }
 
+            // Reading a type of this module for the first time adds its methods, this one too.
             var declaringType = GetType(reference.DeclaringType);
+            if (members.TryGetValue(key, out member))
+            {
+                return (Method)member;
+            }
             var name = reference.Name.Replace('.', '#');
             var method = new Method
             {

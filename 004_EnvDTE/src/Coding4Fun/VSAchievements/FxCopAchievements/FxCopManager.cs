@@ -137,12 +137,6 @@ namespace Coding4Fun.VSAchievements.FxCopAchievements
         {
             return Task.Factory.StartNew(() =>
             {
-                // The executable path is wrapped in quotes unless it already starts with one, so a
-                // path containing spaces stays a single token.
-                if (!command.StartsWith("\""))
-                {
-                    command = "\"" + command + "\"";
-                }
                 var process = new Process
                 {
                     StartInfo = new ProcessStartInfo(command, arguments)
@@ -346,6 +340,7 @@ namespace Coding4Fun.VSAchievements.FxCopAchievements
         void IAchievementManagerPlugin.Initialize(IAchievementManagerSettings settings)
         {
             this.settings = settings;
+            FxCopHelper.InstallFxCopResolver();
             solutionEvents.BuildCompleted += solutionEvents_BuildCompleted;
         }
 
@@ -441,7 +436,7 @@ namespace Coding4Fun.VSAchievements.FxCopAchievements
             {
                 // Listeners are called asynchronously on the dispatcher captured in the
                 // constructor, not on the worker thread that read the report.
-                dispatcher.BeginInvoke(handler, arg);
+                dispatcher.BeginInvoke(DispatcherPriority.Normal, handler, arg);
             }
         }
 
