@@ -29,7 +29,7 @@ namespace AchievementService.Client
         public IEnumerable<Achievement> GetAchievements()
         {
             var earned = LoadUser().Elements("Earned").ToDictionary(e => (string)e.Attribute("Name"), e => (DateTime)e.Attribute("Timestamp"));
-            var catalogue = XDocument.Load(Path.Combine(Path.GetDirectoryName(typeof(AchievementClient).Assembly.Location), "Catalogue.xml"));
+            var catalogue = XDocument.Load(Path.Combine(Path.GetDirectoryName(new Uri(typeof(AchievementClient).Assembly.CodeBase).LocalPath), "Catalogue.xml"));
             return catalogue.Root.Elements("Achievement").Select(e =>
             {
                 var name = (string)e.Attribute("Name");
