@@ -16,7 +16,8 @@ namespace AchievementTests
     {
         private const string Storage = "namespace Microsoft.WindowsAzure.StorageClient { public class CloudQueueClient { public System.TimeSpan Timeout { get; set; } }"
             + " public class CloudBlob { public void Delete() {} } public class CloudPageBlob : CloudBlob { public CloudPageBlob(string uri) {} public void Create(long size) {} } }";
-        private const string Bus = "namespace Microsoft.ServiceBus { public static class ServiceBusEnvironment { public static string CreateServiceUri(string scheme) { return scheme; } } }";
+        private const string Bus = "namespace Microsoft.ServiceBus { public static class ServiceBusEnvironment { public static string CreateServiceUri(string scheme) { return scheme; } }"
+            + " public class Listener {} }";
         private const string Usings = "using Microsoft.WindowsAzure.StorageClient; using Microsoft.ServiceBus;\n";
 
         private static readonly string[] Achievements =
@@ -33,15 +34,16 @@ namespace AchievementTests
         }
 
         /// <summary>
-        /// Puts the user's assembly and the libraries where the project file says the build puts
-        /// them, then opens, builds and waits for the analysis.
+        /// Puts the user's assembly and the storage library where the project file says the build
+        /// puts them (the service bus library stays elsewhere, so FxCop cannot find it), then
+        /// opens, builds and waits for the analysis.
         /// </summary>
         private static string Build(Workspace workspace, string userCode, string build = "build")
         {
             var output = Path.Combine(workspace.AddProject("Cloud", Workspace.CSharp, ""), "bin", "Debug");
             Directory.CreateDirectory(output);
             var storage = Path.Combine(output, "Microsoft.WindowsAzure.StorageClient.dll");
-            var bus = Path.Combine(output, "Microsoft.ServiceBus.dll");
+            var bus = Path.Combine(workspace.Root, "Microsoft.ServiceBus.dll");
             Compile(storage, Storage);
             Compile(bus, Bus);
             Compile(Path.Combine(output, "Cloud.dll"), Usings + userCode, storage, bus);
@@ -68,11 +70,13 @@ namespace AchievementTests
         {
             using (var workspace = new Workspace(enableFxCop: true))
             {
-                var output = Build(workspace, Uses + Enum(31) + Classes(10));
+                var output = Build(workspace, Uses + Enum(31) + Classes(10) + "public class BusListener : Microsoft.ServiceBus.Listener {}\n");
                 foreach (var achievement in Achievements)
                 {
                     Assert.Equal(1, Workspace.Unlocks(output, achievement));
                 }
+                // The base class of BusListener cannot be found: that check fails, the others go on.
+                Assert.Contains("FxCopCmd: the rule MoreThan10ClassInheritanceLevelRule failed", output);
             }
         }
 

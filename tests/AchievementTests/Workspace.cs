@@ -79,11 +79,14 @@ namespace AchievementTests
             using (var process = Process.Start(start))
             {
                 var error = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEndAsync();
                 process.StandardInput.Write(string.Join("\n", commands.Concat(new[] { "quit" })) + "\n");
                 process.StandardInput.Close();
-                var output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output + error.Result;
+                if (!process.WaitForExit(180000))
+                {
+                    process.Kill();
+                }
+                return output.Result + error.Result;
             }
         }
 
