@@ -55,8 +55,10 @@ namespace VisualStudio
             var directory = Path.GetDirectoryName(solutionFile) + Path.DirectorySeparatorChar;
             return File.ReadAllLines(solutionFile)
                 .Select(line => Regex.Match(line, "^Project\\(\"(?<kind>[^\"]+)\"\\)\\s*=\\s*\"[^\"]*\",\\s*\"(?<path>[^\"]+)\""))
-                .Where(m => m.Success && File.Exists(directory + LocalPath(m.Groups["path"].Value)))
-                .Select(m => new SolutionProject(m.Groups["kind"].Value, Path.GetFullPath(directory + LocalPath(m.Groups["path"].Value))))
+                .Where(m => m.Success)
+                .Select(m => new { Kind = m.Groups["kind"].Value, FileName = Path.GetFullPath(directory + LocalPath(m.Groups["path"].Value)) })
+                .Where(p => File.Exists(p.FileName))
+                .Select(p => new SolutionProject(p.Kind, p.FileName))
                 .ToList();
         }
 
