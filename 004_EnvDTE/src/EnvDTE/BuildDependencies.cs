@@ -14,6 +14,8 @@ namespace EnvDTE
     [ComImport]
     public interface BuildDependencies : IEnumerable
     {
+        void _VtblGap1_2();
+
         /// <summary>
         /// DispId -4 is the standard COM enumerator id; the marshaler adapts IEnumVARIANT to
         /// IEnumerator.

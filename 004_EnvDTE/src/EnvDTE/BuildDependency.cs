@@ -6,6 +6,8 @@ namespace EnvDTE
     [ComImport]
     public interface BuildDependency
     {
+        void _VtblGap1_2();
+
         /// <summary>
         /// Only the Project member is declared; other members of the COM interface are omitted.
         /// </summary>

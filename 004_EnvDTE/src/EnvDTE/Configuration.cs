@@ -7,6 +7,8 @@ namespace EnvDTE
     [ComImport]
     public interface Configuration
     {
+        void _VtblGap1_6();
+
         /// <summary>
         /// Settings of this configuration, read through the Properties collection.
         /// </summary>

@@ -11,6 +11,8 @@ namespace EnvDTE
     [ComImport]
     public interface ConfigurationManager : IEnumerable
     {
+        void _VtblGap1_14();
+
         /// <summary>
         /// Gives the configuration currently selected for building.
         /// </summary>

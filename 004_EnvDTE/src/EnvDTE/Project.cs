@@ -9,10 +9,15 @@ namespace EnvDTE
     [ComImport]
     public interface Project
     {
+        void _VtblGap1_10();
+
         /// <summary>
-        /// Project-level settings; DispId must match the COM interface.
+        /// Project-level settings; DispId must match the COM interface, and each _VtblGap method
+        /// holds the vtable slots of the members left out.
         /// </summary>
         Properties Properties { [DispId(0xcb)] [return: MarshalAs(UnmanagedType.Interface)] get; }
+
+        void _VtblGap2_8();
 
         /// <summary>
         /// Entry point to the project's configurations.

@@ -6,6 +6,8 @@ namespace EnvDTE
     [ComImport]
     public interface SolutionBuild
     {
+        void _VtblGap1_3();
+
         /// <summary>
         /// Dependency collection between projects in the solution build.
         /// </summary>
