@@ -44,11 +44,12 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
         public override void VisitMethodCall(MethodCall call)
         {
             MemberBinding mb = call.Callee as MemberBinding;
-            if (mb != null && mb.Type != null)
+            if (mb != null && mb.BoundMember != null)
             {
-                // Matches on the assembly name and the exact full name of mb.Type.
-                bool assemblyMatch = ((mb.Type.DeclaringModule.ContainingAssembly as ModuleNode).Name == "Microsoft.WindowsAzure.StorageClient");
-                bool typeNameMatch = mb.Type.FullName == "Microsoft.WindowsAzure.StorageClient.CloudPageBlob";
+                // Matches on the assembly name and the exact full name of the called member's
+                // declaring type.
+                bool assemblyMatch = ((mb.BoundMember.DeclaringType.DeclaringModule.ContainingAssembly as ModuleNode).Name == "Microsoft.WindowsAzure.StorageClient");
+                bool typeNameMatch = mb.BoundMember.DeclaringType.FullName == "Microsoft.WindowsAzure.StorageClient.CloudPageBlob";
 
                 if (assemblyMatch && typeNameMatch)
                 {

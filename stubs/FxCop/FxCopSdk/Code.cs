@@ -39,14 +39,6 @@ namespace Microsoft.FxCop.Sdk
         }
 
         public Member BoundMember { get; private set; }
-
-        /// <summary>
-        /// The bound member's declaring type.
-        /// </summary>
-        public TypeNode Type
-        {
-            get { return BoundMember.DeclaringType; }
-        }
     }
 
     public class MethodCall : Node
