@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Coding4Fun.VSAchievements.Core;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -14,6 +15,7 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
         readonly int publishMax;
         private ISolutionEventPublisher solutionEvents;
         private readonly IAchievementServiceClient client;
+        private readonly List<Tuple<IVsPublishableProjectCfg, uint>> adviseCookies = new List<Tuple<IVsPublishableProjectCfg, uint>>();
 
         protected PublishToAzureProductionServerAchievementBase(int publishMax, IAchievementServiceClient achievementServiceClient, ISolutionEventPublisher solutionEvents)
         {
@@ -65,9 +67,12 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
                 return;
             uint cookie;
             // Every configuration shares one callback, so publishes from all of them add to one
-            // count. The advise cookies are not kept.
+            // count. The advise cookies are kept, so Dispose can unadvise them.
             foreach (IVsPublishableProjectCfg cfg in cfgsPublishable)
+            {
                 cfg.AdvisePublishStatusCallback(publishCallback, out cookie);
+                adviseCookies.Add(Tuple.Create(cfg, cookie));
+            }
         }
 
         #region Publish callback
@@ -146,6 +151,8 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
             {
                 solutionEvents.AfterOpenProject -= solutionEvents_AfterOpenProject;
                 solutionEvents = null;
+                adviseCookies.ForEach(c => c.Item1.UnadvisePublishStatusCallback(c.Item2));
+                adviseCookies.Clear();
             }
         }
         #endregion
