@@ -364,14 +364,13 @@ namespace Coding4Fun.VSAchievements.Core
                     var ser = new XmlSerializer(typeof(XmlAchievements));
                     var achievements = ser.Deserialize(resourceStream) as XmlAchievements;
 
-                    // If the requested name is absent, no entry from this manifest is cached, and
-                    // the key is still marked loaded below, so later lookups for its other names
-                    // return null.
+                    // If the requested name is absent, it is recorded as null; every entry of the
+                    // manifest is cached either way, so later lookups for its other names find them.
                     if (achievements == null || achievements.Achievements.Where(a => a.Name == name).Count() == 0)
                     {
                         resourceCache[name] = null;
                     }
-                    else
+                    if (achievements != null)
                     {
                         foreach (var achievement in achievements.Achievements)
                         {
@@ -387,7 +386,7 @@ namespace Coding4Fun.VSAchievements.Core
                         }
                     }
                 }
-                // Marked loaded even when nothing was cached, so the resource is not parsed again.
+                // Marked loaded, so the resource is not parsed again.
                 cachedResources[lookupKey] = null;
             } 
 
