@@ -21,9 +21,7 @@ namespace FxCopCmd
             var targets = args.Where(a => a.StartsWith("/f:")).Select(a => a.Substring(3)).ToList();
             var report = args.Where(a => a.StartsWith("/o:")).Select(a => a.Substring(3)).Single();
             var ruleSet = XDocument.Load(args.Where(a => a.StartsWith("/rs:=")).Select(a => a.Substring(5)).Single());
-            // The folder, or the folder of the file, that /directory names.
-            var directories = args.Where(a => a.StartsWith("/directory:")).Select(a => a.Substring(11))
-                .Select(d => File.Exists(d) ? Path.GetDirectoryName(d) : d).ToArray();
+            var directories = args.Where(a => a.StartsWith("/directory:")).Select(a => a.Substring(11)).ToArray();
 
             var messages = new XElement("Messages");
             var rules = LoadRules(ruleSet);

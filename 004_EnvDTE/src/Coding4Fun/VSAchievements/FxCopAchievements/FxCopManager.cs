@@ -147,7 +147,7 @@ namespace Coding4Fun.VSAchievements.FxCopAchievements
                 };
                 // On cancellation the external process is killed and then disposed. Kill can throw
                 // if the process has already exited or never started, so that exception is
-                // swallowed.
+                // swallowed. A run that ends without cancellation disposes the process itself.
                 cancellationToken.Register(() =>
                 {
                     using (process)
@@ -157,8 +157,11 @@ namespace Coding4Fun.VSAchievements.FxCopAchievements
                         }
                         catch { }
                 });
-                process.Start();
-                process.WaitForExit();
+                using (process)
+                {
+                    process.Start();
+                    process.WaitForExit();
+                }
             });
         }
 
@@ -204,7 +207,7 @@ namespace Coding4Fun.VSAchievements.FxCopAchievements
                                 select string.Format("/f:\"{0}\"", assemblyPath)).ToList());
             arguments.Add(string.Format("/o:\"{0}\"", outputFileName));
             arguments.Add(string.Format("/rs:\"={0}\"", ruleSetFileName));
-            arguments.Add(string.Format("/directory:\"{0}\"", GetType().Assembly.Location));
+            arguments.Add(string.Format("/directory:\"{0}\"", Path.GetDirectoryName(GetType().Assembly.Location)));
 
             return string.Join(" ", arguments);
         }
