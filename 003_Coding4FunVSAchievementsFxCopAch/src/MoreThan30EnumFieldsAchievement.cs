@@ -206,6 +206,7 @@ namespace Coding4Fun.VSAchievements.FxCopAchievementRules
         void IDisposable.Dispose()
         {
             fxcop.AnalysisFinished -= OnFxcopAnalysisFinished;
+            fxcop.RemoveRule(ruleCookie);
         }
     }
 
