@@ -34,7 +34,7 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
             if (mb != null)
             {
                 bool isStorageClient =
-                    ((ModuleNode)mb.BoundMember.DeclaringType.DeclaringModule.ContainingAssembly).Name ==
+                    mb.BoundMember.DeclaringType.DeclaringModule.ContainingAssembly.Name ==
                     "Microsoft.WindowsAzure.StorageClient";
                 // IndexOf == 0 is a prefix test on the full member name.
                 bool isQueueTimeout =

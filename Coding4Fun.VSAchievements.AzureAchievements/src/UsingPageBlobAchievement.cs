@@ -28,7 +28,7 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
             {
                 // Both the assembly name and the constructor's name prefix must match, so a
                 // same-named type from another assembly is ignored.
-                bool assemblyMatch = (mb.BoundMember.DeclaringType.DeclaringModule.ContainingAssembly as ModuleNode).Name == "Microsoft.WindowsAzure.StorageClient";
+                bool assemblyMatch = mb.BoundMember.DeclaringType.DeclaringModule.ContainingAssembly.Name == "Microsoft.WindowsAzure.StorageClient";
                 bool memberNameMatch = mb.BoundMember.FullName.IndexOf("Microsoft.WindowsAzure.StorageClient.CloudPageBlob.#ctor(") == 0;
 
                 if (assemblyMatch && memberNameMatch)
@@ -48,7 +48,7 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
             {
                 // Matches on the assembly name and the exact full name of the called member's
                 // declaring type.
-                bool assemblyMatch = ((mb.BoundMember.DeclaringType.DeclaringModule.ContainingAssembly as ModuleNode).Name == "Microsoft.WindowsAzure.StorageClient");
+                bool assemblyMatch = (mb.BoundMember.DeclaringType.DeclaringModule.ContainingAssembly.Name == "Microsoft.WindowsAzure.StorageClient");
                 bool typeNameMatch = mb.BoundMember.DeclaringType.FullName == "Microsoft.WindowsAzure.StorageClient.CloudPageBlob";
 
                 if (assemblyMatch && typeNameMatch)

@@ -27,7 +27,7 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
                 if (mb.BoundMember != null)
                 {
                     var isServiceBusEnv =
-                        ((ModuleNode) mb.BoundMember.DeclaringType.DeclaringModule.ContainingAssembly).Name ==
+                        mb.BoundMember.DeclaringType.DeclaringModule.ContainingAssembly.Name ==
                             "Microsoft.ServiceBus";
                     // The trailing dot limits matches to members of ServiceBusEnvironment itself,
                     // not to types whose names merely start with it.

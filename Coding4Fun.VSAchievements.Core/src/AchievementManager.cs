@@ -74,7 +74,7 @@ namespace Coding4Fun.VSAchievements.Core
                         VsHelper.LogInformation(ToString(), "Developer mode is enabled, trying to load from the manifest.");
                         // The manifest is consulted only in developer mode; outside it, a
                         // controller missing from the service list is dropped.
-                        achievement = LoadAchievementInfoFromResource(shortName, ((object) controller).GetType().Assembly, ac.Metadata.ResourceName);
+                        achievement = LoadAchievementInfoFromResource(shortName, controller.GetType().Assembly, ac.Metadata.ResourceName);
                     }
                 }
 
