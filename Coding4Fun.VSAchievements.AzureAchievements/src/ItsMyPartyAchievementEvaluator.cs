@@ -52,12 +52,10 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
             // Both names use the root's default namespace, so Task and Startup elements in any
             // other namespace do not match.
             XName xNodeParentName = (doc.Root.GetDefaultNamespace() + "Startup");
-            var exists = doc.Descendants().Where(node => node.Name == xNodeName
+            return doc.Descendants().Where(node => node.Name == xNodeName
                 && node.Parent.Name == xNodeParentName
                 && node.Attribute("commandLine") != null)
                 .Any();
-            
-            return exists;
         }
 
         private void SetCodeFileConstraints()

@@ -47,8 +47,7 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
                     ppCfgMgr.GetCfgs(100, cfgs, null, null);
 
                     // there could be more than 1 configs, e.g release/debug
-                    var cfgsPublishable = cfgs.Where(c => c != null).Cast<IVsPublishableProjectCfg>().ToArray();
-                    return cfgsPublishable;
+                    return cfgs.Where(c => c != null).Cast<IVsPublishableProjectCfg>().ToArray();
                 }
             }
             catch (Exception ex)
@@ -114,7 +113,7 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
                     // by the concrete subclass name, so each derived achievement counts
                     // separately.
                     int publishCounter = achievementServiceClient.DeveloperMode ? 
-                        debugCounter = ++debugCounter : 
+                        ++debugCounter : 
                         achievementServiceClient.IncrementProgressCounter(owner.GetType().Name);
                     // With publishMax 3, the third successful publish unlocks. >= also covers a
                     // stored counter already past publishMax.

@@ -59,7 +59,7 @@ namespace Coding4Fun.VSAchievements.Core.Internal
         /// </summary>
         public Achievement ConvertToAchievement()
         {
-            var ret = new Achievement
+            return new Achievement
             {
                 Category = Category, 
                 Description = Description,
@@ -67,8 +67,6 @@ namespace Coding4Fun.VSAchievements.Core.Internal
                 FriendlyName = Title,
                 Name = Name
             };
-
-            return ret;
         }
     }
 }
