@@ -14,7 +14,7 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
         "Coding4Fun.VSAchievements.AzureAchievements.Achievements.xml")]
     public class GameInTheCloudAchievement : IAchievementController, IDisposable
     {
-        public const string AchivementId = "05CF375D-9ABC-41D3-9F20-3CFCB00238AB";
+        public const string AchievementId = "05CF375D-9ABC-41D3-9F20-3CFCB00238AB";
 
         [Import(typeof(IAchievementServiceClient))]
         private IAchievementServiceClient achievementManager;

@@ -15,7 +15,7 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
     public class PhoneInTheCloudAchievement : IAchievementController, IDisposable
     {
 
-        public const string AchivementId = "A88B00AF-AB60-47D5-95C8-EC94E34333EC";
+        public const string AchievementId = "A88B00AF-AB60-47D5-95C8-EC94E34333EC";
 
 
         [Import(typeof(IAchievementServiceClient))]

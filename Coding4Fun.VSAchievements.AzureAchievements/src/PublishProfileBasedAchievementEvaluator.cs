@@ -41,13 +41,13 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
             try
             {
                 XDocument dom = XDocument.Load(filePath);
-                XName xName = XName.Get(xmlTagToCheck, dom.Root.GetDefaultNamespace().NamespaceName);
-                XName xName2 = XName.Get("PropertyGroup", dom.Root.GetDefaultNamespace().NamespaceName);
+                XName tagName = XName.Get(xmlTagToCheck, dom.Root.GetDefaultNamespace().NamespaceName);
+                XName propertyGroupName = XName.Get("PropertyGroup", dom.Root.GetDefaultNamespace().NamespaceName);
 
                 // Only the first PropertyGroup is read. ToLower makes "True" count, but
                 // surrounding whitespace does not. A missing element throws, is logged and yields
                 // false.
-                return dom.Root.Element(xName2).Element(xName).Value.ToLower() == "true";
+                return dom.Root.Element(propertyGroupName).Element(tagName).Value.ToLower() == "true";
             }
             catch (Exception ex)
             {

@@ -50,13 +50,13 @@ namespace Coding4Fun.VSAchievements.AzureAchievements
             XName xNodeName = dom.Root.GetDefaultNamespace() + "WorkerRole";
 
 
-            var counter = from node in dom.Descendants()
+            var workerRoles = from node in dom.Descendants()
                           where node.Name == xNodeName
                           select node;
 
             // Any stops at the first match. Where the element sits in the document does not
             // matter.
-            return counter.Any();
+            return workerRoles.Any();
 
 
         }

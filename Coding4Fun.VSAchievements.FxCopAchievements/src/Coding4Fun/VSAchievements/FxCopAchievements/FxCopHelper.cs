@@ -35,10 +35,10 @@ namespace Coding4Fun.VSAchievements.FxCopAchievements
                         var shortName = new AssemblyName(args.Name).Name;
                         if (string.Equals("fxcopsdk", shortName, StringComparison.OrdinalIgnoreCase) || string.Equals("microsoft.cci", shortName, StringComparison.OrdinalIgnoreCase))
                         {
-                            var cci = Path.Combine(fxCopRoot, shortName) + ".dll";
-                            if (File.Exists(cci))
+                            var assemblyPath = Path.Combine(fxCopRoot, shortName) + ".dll";
+                            if (File.Exists(assemblyPath))
                             {
-                                var a = Assembly.LoadFrom(cci);
+                                var a = Assembly.LoadFrom(assemblyPath);
                                 if (a != null)
                                 {
                                     VsHelper.LogInformation("FxCopHelper", string.Format("FxCop resolved. {0}", a.GetName().FullName));

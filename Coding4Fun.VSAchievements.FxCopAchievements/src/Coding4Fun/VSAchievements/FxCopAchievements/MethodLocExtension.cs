@@ -15,7 +15,7 @@ namespace Coding4Fun.VSAchievements.FxCopAchievements
         /// Compiled once in the static constructor; if the internal type or members are absent, the
         /// type initializer throws.
         /// </summary>
-        private static readonly Func<Method, Predicate<Member>, long> lambda;
+        private static readonly Func<Method, Predicate<Member>, long> calculateLinesOfCode;
         /// <summary>
         /// Keyed by Method, so each method's count is computed at most once per process and never
         /// evicted.
@@ -24,7 +24,7 @@ namespace Coding4Fun.VSAchievements.FxCopAchievements
 
         static MethodLocExtension()
         {
-            lambda = PrepareLambda();
+            calculateLinesOfCode = PrepareLambda();
         }
 
         private static Func<Method, Predicate<Member>, long> PrepareLambda()
@@ -51,7 +51,7 @@ namespace Coding4Fun.VSAchievements.FxCopAchievements
         {
             // The filter accepts every member; it only matters for coupling, not for the line
             // count.
-            return locCache.GetOrAdd(method, m => lambda(m, alwaysTrue));
+            return locCache.GetOrAdd(method, m => calculateLinesOfCode(m, alwaysTrue));
         }
 
         public static long GetLoc(this Member member)
