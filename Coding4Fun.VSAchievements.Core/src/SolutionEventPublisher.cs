@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel.Composition;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 
 namespace Coding4Fun.VSAchievements.Core
@@ -10,7 +11,6 @@ namespace Coding4Fun.VSAchievements.Core
     [Export(typeof(ISolutionEventPublisher)), Export(typeof(IAchievementManagerPlugin))]
     public class SolutionEventPublisher : ISolutionEventPublisher, IAchievementManagerPlugin, IVsSolutionEvents, IVsUpdateSolutionEvents
     {
-        private const int S_OK = 0;
         private uint solutionEventsCookie;
         private uint updateSolutionEventsCookie;
 
@@ -33,7 +33,7 @@ namespace Coding4Fun.VSAchievements.Core
             {
                 handler(this, new AfterOpenProjectEventArgs(pHierarchy));
             }
-            return S_OK;
+            return VSConstants.S_OK;
         }
 
         int IVsUpdateSolutionEvents.UpdateSolution_Done(int fSucceeded, int fModified, int fCancelCommand)
@@ -43,24 +43,24 @@ namespace Coding4Fun.VSAchievements.Core
             {
                 handler(this, new BuildCompletedEventArgs(fSucceeded != 0));
             }
-            return S_OK;
+            return VSConstants.S_OK;
         }
 
         #region Events not used
 
-        int IVsSolutionEvents.OnQueryCloseProject(IVsHierarchy pHierarchy, int fRemoving, ref int pfCancel) { return S_OK; }
-        int IVsSolutionEvents.OnBeforeCloseProject(IVsHierarchy pHierarchy, int fRemoved) { return S_OK; }
-        int IVsSolutionEvents.OnAfterLoadProject(IVsHierarchy pStubHierarchy, IVsHierarchy pRealHierarchy) { return S_OK; }
-        int IVsSolutionEvents.OnQueryUnloadProject(IVsHierarchy pRealHierarchy, ref int pfCancel) { return S_OK; }
-        int IVsSolutionEvents.OnBeforeUnloadProject(IVsHierarchy pRealHierarchy, IVsHierarchy pStubHierarchy) { return S_OK; }
-        int IVsSolutionEvents.OnAfterOpenSolution(object pUnkReserved, int fNewSolution) { return S_OK; }
-        int IVsSolutionEvents.OnQueryCloseSolution(object pUnkReserved, ref int pfCancel) { return S_OK; }
-        int IVsSolutionEvents.OnBeforeCloseSolution(object pUnkReserved) { return S_OK; }
-        int IVsSolutionEvents.OnAfterCloseSolution(object pUnkReserved) { return S_OK; }
-        int IVsUpdateSolutionEvents.UpdateSolution_Begin(ref int pfCancelUpdate) { return S_OK; }
-        int IVsUpdateSolutionEvents.UpdateSolution_StartUpdate(ref int pfCancelUpdate) { return S_OK; }
-        int IVsUpdateSolutionEvents.UpdateSolution_Cancel() { return S_OK; }
-        int IVsUpdateSolutionEvents.OnActiveProjectCfgChange(IVsHierarchy pIVsHierarchy) { return S_OK; }
+        int IVsSolutionEvents.OnQueryCloseProject(IVsHierarchy pHierarchy, int fRemoving, ref int pfCancel) { return VSConstants.S_OK; }
+        int IVsSolutionEvents.OnBeforeCloseProject(IVsHierarchy pHierarchy, int fRemoved) { return VSConstants.S_OK; }
+        int IVsSolutionEvents.OnAfterLoadProject(IVsHierarchy pStubHierarchy, IVsHierarchy pRealHierarchy) { return VSConstants.S_OK; }
+        int IVsSolutionEvents.OnQueryUnloadProject(IVsHierarchy pRealHierarchy, ref int pfCancel) { return VSConstants.S_OK; }
+        int IVsSolutionEvents.OnBeforeUnloadProject(IVsHierarchy pRealHierarchy, IVsHierarchy pStubHierarchy) { return VSConstants.S_OK; }
+        int IVsSolutionEvents.OnAfterOpenSolution(object pUnkReserved, int fNewSolution) { return VSConstants.S_OK; }
+        int IVsSolutionEvents.OnQueryCloseSolution(object pUnkReserved, ref int pfCancel) { return VSConstants.S_OK; }
+        int IVsSolutionEvents.OnBeforeCloseSolution(object pUnkReserved) { return VSConstants.S_OK; }
+        int IVsSolutionEvents.OnAfterCloseSolution(object pUnkReserved) { return VSConstants.S_OK; }
+        int IVsUpdateSolutionEvents.UpdateSolution_Begin(ref int pfCancelUpdate) { return VSConstants.S_OK; }
+        int IVsUpdateSolutionEvents.UpdateSolution_StartUpdate(ref int pfCancelUpdate) { return VSConstants.S_OK; }
+        int IVsUpdateSolutionEvents.UpdateSolution_Cancel() { return VSConstants.S_OK; }
+        int IVsUpdateSolutionEvents.OnActiveProjectCfgChange(IVsHierarchy pIVsHierarchy) { return VSConstants.S_OK; }
 
         #endregion
     }

@@ -1,5 +1,6 @@
 using System;
 using EnvDTE80;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.ComponentModelHost;
 using Microsoft.VisualStudio.Shell.Interop;
 
@@ -10,8 +11,6 @@ namespace Coding4Fun.VSAchievements.Core
     /// </summary>
     public static class VsHelper
     {
-        private const uint VSITEMID_ROOT = 0xFFFFFFFE;
-
         public static IServiceProvider ServiceProvider { get; set; }
 
         public static DTE2 DTE
@@ -45,7 +44,7 @@ namespace Coding4Fun.VSAchievements.Core
         public static object ToProject(this IVsHierarchy hierarchy)
         {
             object project;
-            hierarchy.GetProperty(VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out project);
+            hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out project);
             return project;
         }
 
